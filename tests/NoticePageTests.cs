@@ -75,6 +75,7 @@ public class NoticePageTests
         {
             while (!Listening(18081))
             {
+                Assert.False(service.HasExited, "the notice service stand-in did not start");
                 Thread.Sleep(100);
             }
             Site site = Site.Start("NOTICE_PAGE_URL", "http://127.0.0.1:18081/");
