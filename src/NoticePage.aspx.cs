@@ -67,6 +67,7 @@ public partial class NoticePage : System.Web.UI.Page
                         stream.Close();
                         objHttpWebResponse = (HttpWebResponse)objHttpWebRequest.GetResponse();
                         objBinaryReader = new BinaryReader(objHttpWebResponse.GetResponseStream());
+                        MemoryStream objMemoryStream = new MemoryStream();
                         
                         // Reads in blocks of up to 4096 bytes; a zero-length array marks the end
                         // of the stream.
@@ -77,9 +78,10 @@ public partial class NoticePage : System.Web.UI.Page
                             {
                                 break;
                             }
-                            // Bytes are decoded as ASCII, so any byte above 127 becomes '?'.
-                            strXMLData += System.Text.Encoding.ASCII.GetString(b);
+                            objMemoryStream.Write(b, 0, b.Length);
                         }
+                        // Decoded as UTF-8 once all bytes are read, so no character is split between blocks.
+                        strXMLData = System.Text.Encoding.UTF8.GetString(objMemoryStream.ToArray());
                         objBinaryReader.Close();
                         objHttpWebResponse.Close();
 
@@ -95,11 +97,10 @@ public partial class NoticePage : System.Web.UI.Page
                             responseString = "<?xml version=\"1.0\"?><Response>";
                             // Takes the first element with each tag name anywhere in the document.
                             // If a tag is missing, indexing yields null and InnerText throws, so
-                            // the catch returns "Error occurred". InnerText is inserted without
-                            // XML escaping.
-                            responseString += "<Height>" + Convert.ToString(xmlDoc.GetElementsByTagName("Height")[0].InnerText) + "</Height>";
-                            responseString += "<URL>" + Convert.ToString(xmlDoc.GetElementsByTagName("URL")[0].InnerText) + "</URL>";
-                            responseString += "<Width>" + Convert.ToString(xmlDoc.GetElementsByTagName("Width")[0].InnerText) + "</Width>";
+                            // the catch returns "Error occurred". InnerText is XML-escaped.
+                            responseString += "<Height>" + Convert.ToString(System.Security.SecurityElement.Escape(xmlDoc.GetElementsByTagName("Height")[0].InnerText)) + "</Height>";
+                            responseString += "<URL>" + Convert.ToString(System.Security.SecurityElement.Escape(xmlDoc.GetElementsByTagName("URL")[0].InnerText)) + "</URL>";
+                            responseString += "<Width>" + Convert.ToString(System.Security.SecurityElement.Escape(xmlDoc.GetElementsByTagName("Width")[0].InnerText)) + "</Width>";
                             responseString += "<ErrorMsg>" + "" + "</ErrorMsg>";
                             responseString += "</Response>";
                             Response.Write(responseString);
@@ -153,6 +154,12 @@ public partial class NoticePage : System.Web.UI.Page
             // Logged after the reply is flushed, so a logging failure cannot change what the
             // client received.
             ErrorLog.WriteLog("NoticePage.aspx.cs", "ProcessRequest", GenericConfigManager.EXCEPTION_STACKTRACE_STATUS, ex);
+        }
+        finally
+        {
+            // Released also when reading the reply fails.
+            if (objBinaryReader != null) objBinaryReader.Close();
+            if (objHttpWebResponse != null) objHttpWebResponse.Close();
         }
        return ret;
     }

@@ -80,6 +80,7 @@ public class NoticePageTests
             }
             Site site = Site.Start("NOTICE_PAGE_URL", "http://127.0.0.1:18081/");
             Assert.Equal(Reply("300", "http://notices.example.com/g1/holiday.html", "400", ""), site.Get(Full));
+            Assert.Equal(Reply("200", "http://notices.example.com/offer.html?group=G4&amp;lang=en", "500", ""), site.Get("ManagerId=M1&GroupID=G4&DealerId=D1"));
             Assert.Equal("", site.Get("ManagerId=M1&GroupID=G9&DealerId=D1"));
         }
         finally
