@@ -56,7 +56,7 @@ public partial class NoticePage : System.Web.UI.Page
                         // The dealer is sent as UserId and the manager as ManagerIp. Each value is
                         // URL-encoded so '&' or '=' in an identifier cannot split the form fields.
                         string strPostData = "UserId=" + HttpUtility.UrlEncode(strDealerId) + "&GroupId=" + HttpUtility.UrlEncode(strGroupId) + "&ManagerIp=" + HttpUtility.UrlEncode(strManagerId);
-                        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(strPostData.ToString());
+                        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(strPostData);
                         // ContentLength must be the UTF-8 byte count, not the character count; "é"
                         // is one character but two bytes.
                         objHttpWebRequest.ContentLength = bytes.Length;
@@ -98,9 +98,9 @@ public partial class NoticePage : System.Web.UI.Page
                             // Takes the first element with each tag name anywhere in the document.
                             // If a tag is missing, indexing yields null and InnerText throws, so
                             // the catch returns "Error occurred". InnerText is XML-escaped.
-                            responseString += "<Height>" + Convert.ToString(System.Security.SecurityElement.Escape(xmlDoc.GetElementsByTagName("Height")[0].InnerText)) + "</Height>";
-                            responseString += "<URL>" + Convert.ToString(System.Security.SecurityElement.Escape(xmlDoc.GetElementsByTagName("URL")[0].InnerText)) + "</URL>";
-                            responseString += "<Width>" + Convert.ToString(System.Security.SecurityElement.Escape(xmlDoc.GetElementsByTagName("Width")[0].InnerText)) + "</Width>";
+                            responseString += "<Height>" + System.Security.SecurityElement.Escape(xmlDoc.GetElementsByTagName("Height")[0].InnerText) + "</Height>";
+                            responseString += "<URL>" + System.Security.SecurityElement.Escape(xmlDoc.GetElementsByTagName("URL")[0].InnerText) + "</URL>";
+                            responseString += "<Width>" + System.Security.SecurityElement.Escape(xmlDoc.GetElementsByTagName("Width")[0].InnerText) + "</Width>";
                             responseString += "<ErrorMsg>" + "" + "</ErrorMsg>";
                             responseString += "</Response>";
                             Response.Write(responseString);
