@@ -41,9 +41,8 @@ public partial class NoticePage : System.Web.UI.Page
                 // empty fields and an empty ErrorMsg.
                 if (ConfigManager.NOTICE_PAGE_STATUS == "ON" && ConfigManager.NOTICE_PAGE == "ON")
                 {
-                    string strURL = "";
+                    string strURL = ConfigManager.NOTICE_PAGE_URL;
                     string strXMLData = string.Empty;
-                    strURL = ConfigManager.NOTICE_PAGE_URL;
 
                     // With no service URL configured, nothing is written and the body stays empty.
                     if (!string.IsNullOrEmpty(strURL))
